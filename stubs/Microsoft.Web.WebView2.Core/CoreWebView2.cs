@@ -51,7 +51,7 @@ namespace Microsoft.Web.WebView2.Core
             c.browser = await Puppeteer.LaunchAsync(o).ConfigureAwait(false);
             // A form shown with ShowDialog is never disposed, so Chromium is also closed when the
             // program ends.
-            //TEMP
+            AppDomain.CurrentDomain.ProcessExit += delegate { c.Close(); };
             c.page = (await c.browser.PagesAsync().ConfigureAwait(false))[0];
             return c;
         }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -22,6 +23,16 @@ namespace GradeCalc.Tests
         public static DialogResult Answer = DialogResult.Yes;
         static readonly List<Func<bool>> steps = new List<Func<bool>>();
 
+        // One UI thread for every start, as in the program: Mono's WinForms posts the
+        // continuations of awaits to the first thread that had a window.
+        static readonly BlockingCollection<Action> runs = new BlockingCollection<Action>();
+        static App()
+        {
+            var ui = new Thread(() => { foreach (var run in runs.GetConsumingEnumerable()) run(); }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+        }
+
         /// <summary>Writes the saved data that the next start will read.</summary>
         public static void Save(params string[] nameGrades)
         {
@@ -39,7 +50,8 @@ namespace GradeCalc.Tests
             Store.NoPersist = false;
             Messages.Clear(); steps.Clear(); Answer = DialogResult.Yes;
             Exception error = null;
-            var ui = new Thread(() =>
+            var done = new ManualResetEventSlim();
+            runs.Add(() =>
             {
                 bool driven = false;
                 var timer = new System.Windows.Forms.Timer { Interval = 50 };
@@ -51,8 +63,16 @@ namespace GradeCalc.Tests
                             Messages.Add(f.Text + ": " + Field<string>(f, "msgbox_text"));
                             f.DialogResult = Answer;
                         }
-                    foreach (var step in steps.ToArray())
-                        if (step()) steps.Remove(step);
+                    try
+                    {
+                        if (steps.Count > 0 && steps[0]()) steps.RemoveAt(0);
+                    }
+                    catch (Exception e)
+                    {
+                        // A failed step closes the dialogs, so that the test goes on to fail.
+                        error = e; steps.Clear();
+                        foreach (Form f in Application.OpenForms.Cast<Form>().ToArray()) if (!(f is MainForm)) f.Close();
+                    }
                     var main = Application.OpenForms.OfType<MainForm>().FirstOrDefault();
                     if (driven || main == null || !main.Visible) return;
                     driven = true;
@@ -69,14 +89,13 @@ namespace GradeCalc.Tests
                 try { typeof(Program).GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { args }); }
                 catch (TargetInvocationException e) { error = error ?? e.InnerException; }
                 timer.Dispose();
+                done.Set();
             });
-            ui.SetApartmentState(ApartmentState.STA);
-            ui.Start();
-            if (!ui.Join(TimeSpan.FromMinutes(2))) throw new TimeoutException("GradeCalc did not close");
+            if (!done.Wait(TimeSpan.FromMinutes(2))) throw new TimeoutException("GradeCalc did not close");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
-        /// <summary>Queues a step for a window that opens later; it runs on each tick until it returns true.</summary>
+        /// <summary>Queues a step for a window that opens later; it runs on each tick until it returns true, then the next.</summary>
         public static void Then(Func<bool> step) { steps.Add(step); }
 
         /// <summary>Lets the program work (timers, browser) until cond holds.</summary>
@@ -106,6 +125,8 @@ namespace GradeCalc.Tests
             o.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null)
                 .Invoke(o, args);
         }
+
+        public static object Prop(object o, string name) { return o.GetType().GetProperty(name).GetValue(o); }
 
         /// <summary>What a click does: the control's own OnClick.</summary>
         public static void Click(Control c) { Call(c, "OnClick", EventArgs.Empty); }

@@ -39,7 +39,17 @@ namespace GradeCalc.Tests
                 && ((Uri)App.Prop(Web, "Source")).AbsoluteUri == address && Address.Text == address;
         }
 
-        static Form Picker() { return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Намерени предмети"); }
+        /// <summary>Once the picker of found subjects is open, acts on it.</summary>
+        static void InPicker(Action<Form> act)
+        {
+            App.Then(() =>
+            {
+                var picker = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "Намерени предмети");
+                if (picker == null || !picker.Visible) return false;
+                act(picker);
+                return true;
+            });
+        }
 
         [Fact]
         public void Grades_of_a_page_are_saved_into_subjects_replacing_the_same_names()
@@ -83,13 +93,10 @@ namespace GradeCalc.Tests
                     App.Click(App.Find<Chip>(browser, "Вземи оценките от тази страница"));
                     return true;
                 });
-                App.Then(() =>
+                InPicker(picker =>
                 {
-                    var picker = Picker();
-                    if (picker == null || !picker.Visible) return false;
                     info = App.All<Label>(picker).Single().Text;
                     App.Find<Button>(picker, "Запази всички в „Предмети“").PerformClick();
-                    return true;
                 });
                 App.Click(App.Find<Chip>(m, "Вземи от Школо"));
                 browser.Dispose();
@@ -127,14 +134,10 @@ namespace GradeCalc.Tests
                     App.Click(App.Find<Chip>(browser, "Вземи оценките от тази страница"));
                     return true;
                 });
-                App.Then(() =>
+                InPicker(picker =>
                 {
-                    var picker = Picker();
-                    if (picker == null || !picker.Visible) return false;
-                    var list = App.All<ListView>(picker).Single();
-                    list.Items[1].Selected = true;
+                    App.All<ListView>(picker).Single().Items[1].Selected = true;
                     App.Find<Button>(picker, "Избраният предмет → калкулатор").PerformClick();
-                    return true;
                 });
                 App.Click(App.Find<Chip>(m, "Вземи оценките от Школо"));
                 browser.Dispose();

@@ -57,7 +57,10 @@ namespace GradeCalc.Tests
                 Assert.Equal("Още 0.30 до целта", Summary(m).Message);
                 Assert.Equal(expected, Cards(m));
 
+                // the rows of the old result are disposed when it is dropped
+                var shown = App.Field<ResultsPanel>(m, "results").Controls.Cast<Control>().ToList();
                 Box(m, "tbGrades").Text = "";
+                Assert.All(shown, r => Assert.True(r.IsDisposed));
                 Box(m, "tbAvg").Text = "5.20";
                 Box(m, "tbCount").Text = "5";
                 Assert.Equal("Още 0.30 до целта", Summary(m).Message);

@@ -59,6 +59,7 @@ namespace GradeCalc
                 // so it is not clipped.
                 g.DrawString("цел " + GradeUtil.Fmt(Goal), fg, bg,
                     Math.Min(Width - Theme.S(30), Math.Max(Theme.S(30), goalX)), 0, sf);
+                sf.Dispose();
             }
 
             using (Font fN = Theme.Ui(10.5f))
@@ -78,6 +79,7 @@ namespace GradeCalc
                     // A subject without a name still gets a readable row label.
                     string nm = string.IsNullOrEmpty(s.Name) ? "(без име)" : s.Name;
                     g.DrawString(nm, fN, ink, new RectangleF(0, y, nameW, rowH), sfL);
+                    sfL.Dispose();
 
                     // бар: от 2 до цяла шестица
                     float frac = (float)((Math.Max(lo, Math.Min(hi, s.Avg)) - lo) / (hi - lo));
@@ -92,6 +94,7 @@ namespace GradeCalc
                         g.FillPath(br, path);
                     var sfV = new StringFormat(); sfV.LineAlignment = StringAlignment.Center;
                     g.DrawString(GradeUtil.Fmt(s.Avg), fV, pencil, new RectangleF(axisX + barW + Theme.S(8), y, Theme.S(60), rowH), sfV);
+                    sfV.Dispose();
                 }
             }
         }

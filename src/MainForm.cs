@@ -624,8 +624,8 @@ namespace GradeCalc
                         using (var o = System.IO.File.Create(loader)) s.CopyTo(o);
                 Program.LoadLibrary(loader);
 
-                var f = new ShkoloForm(this);
-                f.ShowDialog(this);
+                using (var f = new ShkoloForm(this))
+                    f.ShowDialog(this);
             }
             catch (Exception ex)
             {

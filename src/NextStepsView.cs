@@ -75,12 +75,14 @@ namespace GradeCalc
                 {
                     var sf = new StringFormat(); sf.Trimming = StringTrimming.EllipsisCharacter; sf.FormatFlags = StringFormatFlags.NoWrap;
                     g.DrawString(nm, fN, ink, new RectangleF(Theme.S(4), y + Theme.S(6), Width * 0.5f, Theme.S(26)), sf);
+                    sf.Dispose();
                     g.DrawString(GradeUtil.Fmt(it.Avg) + " → " + GradeUtil.Fmt(it.Target) + ", става " + tg, fS, pencil,
                         Theme.S(4), y + Theme.S(32));
                     var sf2 = new StringFormat(); sf2.Alignment = StringAlignment.Far; sf2.FormatFlags = StringFormatFlags.NoWrap;
                     // колко шестици още трябват
                     g.DrawString("още " + it.K + " " + SixWord(it.K), fH, red,
                         new RectangleF(Width * 0.4f, y + Theme.S(10), Width * 0.6f - Theme.S(4), Theme.S(34)), sf2);
+                    sf2.Dispose();
                 }
             }
         }

@@ -38,6 +38,7 @@ namespace GradeCalc
             {
                 StringFormat sf = new StringFormat(); sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
                 g.DrawString(Big, big, bb, circ, sf);
+                sf.Dispose();
             }
             // a red scribble around the figure, unless the row is disabled
             if (!Disabled) Theme.Scribble(g, circ, Theme.Red, 2.4f, Seed);
@@ -53,6 +54,7 @@ namespace GradeCalc
                 sf.FormatFlags = StringFormatFlags.NoWrap;
                 g.DrawString(Title, f1, bt, new RectangleF(tx, Theme.S(8), Width - tx, Theme.S(32)), sf);
                 g.DrawString(Sub, f2, bs, new RectangleF(tx, Theme.S(40), Width - tx, Theme.S(22)), sf);
+                sf.Dispose();
             }
         }
     }
@@ -114,6 +116,7 @@ namespace GradeCalc
             {
                 StringFormat sf = new StringFormat(); sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
                 g.DrawString(t, f, b, new RectangleF(0, 0, Width, Height), sf);
+                sf.Dispose();
             }
         }
     }

@@ -271,6 +271,7 @@ namespace GradeCalc
             // Bottom bar are laid out around it instead of being covered.
             f.Controls.Add(lv); f.Controls.Add(lbl); f.Controls.Add(bar);
             f.ShowDialog(this);
+            f.Dispose();
         }
 
         // Само включва вградения „Запомни ме“. Не вижда паролата.

@@ -39,6 +39,7 @@ namespace GradeCalc
             var tip = new ToolTip();
             tip.SetToolTip(toCalc, "Прехвърли оценките в калкулатора");
             tip.SetToolTip(rm, "Премахни предмета");
+            Disposed += delegate { tip.Dispose(); };
             toCalc.Click += delegate { if (ToCalc != null) ToCalc(this, EventArgs.Empty); };
             rm.Click += delegate { if (Removed != null) Removed(this, EventArgs.Empty); };
             tools.Controls.Add(badge); tools.Controls.Add(toCalc); tools.Controls.Add(rm);

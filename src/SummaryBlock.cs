@@ -128,6 +128,7 @@ namespace GradeCalc
                         {
                             StringFormat cf = new StringFormat(); cf.Alignment = StringAlignment.Center;
                             g.DrawString((2 + i / 10).ToString(), tf, tb, x, yy + Theme.S(15), cf);
+                            cf.Dispose();
                         }
                     }
                 }
@@ -151,6 +152,7 @@ namespace GradeCalc
                     // text stays inside the control even when the target is at 2 or 6.
                     float cxw = Math.Max(Theme.S(24), Math.Min(Width - Theme.S(24), xt));
                     g.DrawString("цел", tf, rb, cxw, yy + h + Theme.S(4), tc);
+                    tc.Dispose();
                 }
             }
         }

@@ -145,6 +145,7 @@ namespace GradeCalc
                     using (SolidBrush b = new SolidBrush(col))
                         g.DrawString(Tabs[i], sel ? bold : reg, b,
                             new RectangleF(r.X, r.Y + 1, r.Width, r.Height), sf);
+                    sf.Dispose();
                     if (sel)
                     {
                         // The stroke is measured with the bold font because the open tab is drawn

@@ -45,6 +45,7 @@ namespace GradeCalc
                 {
                     var sf = new StringFormat(); sf.Alignment = StringAlignment.Center; sf.LineAlignment = StringAlignment.Center;
                     g.DrawString(v.ToString(), f, b, digR, sf);
+                    sf.Dispose();
                 }
                 // The seed depends on the digit, so each row's scribble looks the same on every
                 // repaint.
@@ -95,6 +96,7 @@ namespace GradeCalc
                 {
                     var sf = new StringFormat(); sf.Alignment = StringAlignment.Far;
                     g.DrawString(c.ToString(), f, b, new RectangleF(Width - Theme.S(48), y + Theme.S(12), Theme.S(46), Theme.S(24)), sf);
+                    sf.Dispose();
                 }
             }
         }

@@ -245,19 +245,19 @@ namespace GradeCalc
             bar.Dock = DockStyle.Bottom; bar.AutoSize = true;
             bar.Padding = new Padding(Theme.S(8));
             bar.FlowDirection = FlowDirection.RightToLeft;
-            Button b3 = new Button(); b3.Text = "Запази всички в „Предмети“"; b3.AutoSize = true;
+            Button saveAll = new Button(); saveAll.Text = "Запази всички в „Предмети“"; saveAll.AutoSize = true;
             // Each action closes both the picker and this browser form, so an import ends the
             // session in one step.
-            b3.Click += delegate { main.ImportSubjects(list); f.Close(); this.Close(); };
-            Button b1 = new Button(); b1.Text = "Избраният предмет → калкулатор"; b1.AutoSize = true;
-            b1.Click += delegate
+            saveAll.Click += delegate { main.ImportSubjects(list); f.Close(); this.Close(); };
+            Button selectedToCalc = new Button(); selectedToCalc.Text = "Избраният предмет → калкулатор"; selectedToCalc.AutoSize = true;
+            selectedToCalc.Click += delegate
             {
                 if (lv.SelectedItems.Count == 0) return;
                 Subject s = (Subject)lv.SelectedItems[0].Tag;
                 main.ApplyGrades(s.Grades); f.Close(); this.Close();
             };
-            Button b2 = new Button(); b2.Text = "Всички оценки → калкулатор"; b2.AutoSize = true;
-            b2.Click += delegate
+            Button allToCalc = new Button(); allToCalc.Text = "Всички оценки → калкулатор"; allToCalc.AutoSize = true;
+            allToCalc.Click += delegate
             {
                 List<double> all = new List<double>();
                 // All grades go to the calculator as one flat list, which gives the same result as
@@ -265,7 +265,7 @@ namespace GradeCalc
                 foreach (Subject s in list) all.AddRange(s.Grades);
                 main.ApplyGrades(all); f.Close(); this.Close();
             };
-            bar.Controls.Add(b3); bar.Controls.Add(b1); bar.Controls.Add(b2);
+            bar.Controls.Add(saveAll); bar.Controls.Add(selectedToCalc); bar.Controls.Add(allToCalc);
 
             // Order matters for docking: the Fill control is added first so the Top label and
             // Bottom bar are laid out around it instead of being covered.

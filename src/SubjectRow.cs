@@ -49,14 +49,14 @@ namespace GradeCalc
             GradesField.Box.TextChanged += delegate { Sync(); };
             // The badge is filled from the starting text. Changed is not raised during
             // construction because nobody has subscribed yet.
-            Refresh2();
+            RefreshBadge();
         }
 
         /// <summary>
         /// Text that cannot be read marks the badge as bad. Text that parses but contains no grades
         /// shows the empty dash instead of an average.
         /// </summary>
-        void Refresh2()
+        void RefreshBadge()
         {
             List<double> vals;
             bool ok = GradeUtil.TryParse(GradesField.Box.Text, out vals);
@@ -71,7 +71,7 @@ namespace GradeCalc
         void Sync()
         {
             Data.Name = NameField.Box.Text; Data.Grades = GradesField.Box.Text;
-            Refresh2();
+            RefreshBadge();
             if (Changed != null) Changed(this, EventArgs.Empty);
         }
     }

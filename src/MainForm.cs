@@ -363,7 +363,7 @@ namespace GradeCalc
                 foreach (var ex in Store.Data.Subjects)
                     if (string.Equals(ex.Name.Trim(), s.Name.Trim(), StringComparison.CurrentCultureIgnoreCase)) { d = ex; break; }
                 var parts = new List<string>();
-                foreach (double g in s.Grades) { double gg = g; parts.Add(GradeUtil.FmtGrade(gg)); }
+                foreach (double g in s.Grades) parts.Add(GradeUtil.FmtGrade(g));
                 if (d == null)
                 {
                     d = new SubjectData { Name = s.Name };
@@ -596,7 +596,7 @@ namespace GradeCalc
         public void ApplyGrades(List<double> grades)
         {
             var parts = new List<string>();
-            foreach (double d in grades) { double g = d; parts.Add(GradeUtil.FmtGrade(g)); }
+            foreach (double g in grades) parts.Add(GradeUtil.FmtGrade(g));
             tbAvg.Text = "";
             tbCount.Text = "";
             tbGrades.Text = string.Join(" ", parts.ToArray());
@@ -691,13 +691,13 @@ namespace GradeCalc
 
         void CalculateCore()
         {
-            double goal;
-            bool hasGoal = GradeUtil.TryNum(tbTarget.Text, out goal);
+            double target;
+            bool hasGoal = GradeUtil.TryNum(tbTarget.Text, out target);
             for (int k = 0; k < presets.Count; k++)
             {
                 // A preset chip is highlighted when the typed goal equals its value within 1e-9,
                 // so "5.5" and "5.50" both select the 5.5 chip.
-                presets[k].Selected = hasGoal && Math.Abs(goal - presetVals[k]) < 1e-9;
+                presets[k].Selected = hasGoal && Math.Abs(target - presetVals[k]) < 1e-9;
                 presets[k].Invalidate();
             }
 
@@ -735,7 +735,6 @@ namespace GradeCalc
             // rejected above, so this is a guard for n staying zero.
             if (n == 0) { SetMsg("Напиши оценките си горе.", Theme.Pencil); return; }
 
-            double target = goal;
             if (!hasGoal || target < 2 || target > 6)
             { SetMsg("Целта е число между 2 и 6.", Theme.Red); return; }
 

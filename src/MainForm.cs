@@ -757,31 +757,31 @@ namespace GradeCalc
             summary.Sync();
 
             bool any = false;
-            for (int g2 = 6; g2 >= 3; g2--)
+            for (int grade = 6; grade >= 3; grade--)
             {
-                var row = new ResultRow() { Big = g2.ToString(), Seed = 20 + g2 };
+                var row = new ResultRow() { Big = grade.ToString(), Seed = 20 + grade };
                 // A mark equal to or below the target can never lift the average to it, and the
                 // formula would divide by zero or a negative number.
-                if (g2 <= target)
+                if (grade <= target)
                 {
                     row.Disabled = true;
-                    row.Title = "Само " + Word(g2);
+                    row.Title = "Само " + Word(grade);
                     row.Sub = "не помагат: не са над целта " + F(target);
                 }
                 else
                 {
-                    // Smallest x with (sum + x·g2)/(n + x) >= target gives x >= (target·n −
-                    // sum)/(g2 − target). For example, sum 14, n 3 and target 5.5 with sixes give
+                    // Smallest x with (sum + x·grade)/(n + x) >= target gives x >= (target·n −
+                    // sum)/(grade − target). For example, sum 14, n 3 and target 5.5 with sixes give
                     // (16.5 − 14)/0.5 = 5, so five more sixes. The −1e-9 keeps a floating result
                     // like 5.0000000001 from rounding up to 6. The divisor is positive because
                     // grades at or below the target are handled in the other branch.
-                    int x = (int)Math.Ceiling((target * n - sum) / (g2 - target) - 1e-9);
+                    int x = (int)Math.Ceiling((target * n - sum) / (grade - target) - 1e-9);
                     // x can come out as zero or negative when the current average is already
                     // within rounding of the target, but that case returned earlier; the floor of
                     // one keeps the advice to at least one mark.
                     if (x < 1) x = 1;
-                    double newAvg = (sum + x * g2) / (n + x);
-                    row.Title = "Още " + x + " " + Word(g2);
+                    double newAvg = (sum + x * grade) / (n + x);
+                    row.Title = "Още " + x + " " + Word(grade);
                     row.Sub = "успехът става " + F(newAvg);
                     any = true;
                 }

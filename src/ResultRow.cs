@@ -145,7 +145,7 @@ namespace GradeCalc
             using (Font handFont = Theme.Hand(15f, FontStyle.Regular))
             using (Font sub = Theme.Ui(10.5f, FontStyle.Regular))
             using (Brush ink = new SolidBrush(Theme.Ink))
-            using (Brush pen = new SolidBrush(Theme.Pencil))
+            using (Brush pencil = new SolidBrush(Theme.Pencil))
             using (Brush red = new SolidBrush(Theme.Red))
             {
                 SizeF sz = g.MeasureString(txt, f);
@@ -158,7 +158,7 @@ namespace GradeCalc
                 // Rounds half up, so 4.50 becomes 5. The result is capped at 6 but has no lower
                 // cap.
                 int rounded = (int)Math.Floor(Avg + 0.5); if (rounded > 6) rounded = 6;
-                g.DrawString("по " + Count + (Count == 1 ? " предмет" : " предмета") + ", закръглен " + rounded, sub, pen, tx, y0 + Theme.S(46));
+                g.DrawString("по " + Count + (Count == 1 ? " предмет" : " предмета") + ", закръглен " + rounded, sub, pencil, tx, y0 + Theme.S(46));
             }
         }
     }

@@ -81,8 +81,8 @@ namespace GradeCalc
             using (Font f2 = Theme.Hand(17f, FontStyle.Regular))
             using (Font f3 = Theme.Ui(10.5f, FontStyle.Regular))
             using (Brush ink = new SolidBrush(Theme.Ink))
-            using (Brush pen = new SolidBrush(Theme.Pencil))
-            using (Brush red = new SolidBrush(MsgColor))
+            using (Brush pencil = new SolidBrush(Theme.Pencil))
+            using (Brush msg = new SolidBrush(MsgColor))
             {
                 // the number in ink, then a red scribble around it
                 SizeF sz = g.MeasureString(big, f1);
@@ -98,9 +98,9 @@ namespace GradeCalc
                 if (tw > Theme.S(150))
                 {
                     // the message, the count and the target beside the number, when there is room
-                    g.DrawString(Message, f2, red, new RectangleF(tx, y0 + Theme.S(4), tw, Theme.S(70)));
-                    g.DrawString(N + (N == 1 ? " оценка" : " оценки") + " в момента", f3, pen, tx, y0 + Theme.S(78));
-                    g.DrawString("Цел: " + Target.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), f3, pen, tx, y0 + Theme.S(98));
+                    g.DrawString(Message, f2, msg, new RectangleF(tx, y0 + Theme.S(4), tw, Theme.S(70)));
+                    g.DrawString(N + (N == 1 ? " оценка" : " оценки") + " в момента", f3, pencil, tx, y0 + Theme.S(78));
+                    g.DrawString("Цел: " + Target.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture), f3, pencil, tx, y0 + Theme.S(98));
                 }
 
                 // the strip of paper: a 2–6 ruler with the point on it

@@ -670,7 +670,6 @@ namespace GradeCalc
             // Result rows are disposed, not only removed, because Controls.Clear does not dispose
             // them. Disposing a row takes it out of the collection, so the loop runs from the end.
             for (int i = results.Controls.Count - 1; i >= 0; i--) results.Controls[i].Dispose();
-            results.Controls.Clear();
             results.Relayout();
         }
 
